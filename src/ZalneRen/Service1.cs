@@ -1,0 +1,169 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using System.Configuration;
+using System.Threading.Tasks;
+using System.Threading;
+using TableDependency.SqlClient;
+
+namespace ZalneRen
+{
+    public partial class Service1 : ServiceBase
+    {
+        public delegate void traceMessageEmaildelegate(string strMessage);
+        private Thread _thread;
+        SqlTableDependency<ExcelLog_Change> _dependency;
+        string sTracingFolder = "";
+        public class ExcelLog_Change
+        {
+            public int uid { get; set; }
+            public int USERID { get; set; }
+            public string ExceL_Query { get; set; }
+            public Boolean File_Status { get; set; }
+            public string FileName { get; set; }
+            public string Message { get; set; }
+            public DateTime Log_Date { get; set; }
+        }
+        FunctionClass FunctionClassObj = new FunctionClass();
+        public Service1()
+        {
+            ServiceName = ConfigurationManager.AppSettings["ServiceName"];
+            EventLog.Log = ConfigurationManager.AppSettings["ServiceName"];
+            if (!String.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
+                sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"].ToString();
+
+            if (!Directory.Exists(sTracingFolder))
+                Directory.CreateDirectory(sTracingFolder);
+
+            _dependency = new SqlTableDependency<ExcelLog_Change>(ConfigurationManager.ConnectionStrings["ConnectionString"].ToString(), "EXCEL_FILE_LOG");
+            _dependency.OnChanged += _dependency_OnChanged;
+            _dependency.OnError += _dependency_OnError;
+            _dependency.Start(120, 180);
+
+            InitializeComponent();
+        }
+        private void _dependency_OnError(object sender, TableDependency.SqlClient.Base.EventArgs.ErrorEventArgs e)
+        {
+            UpadteLogEmail("Error in depenency:" + e.Error.Message);
+        }
+        private void _dependency_OnChanged(object sender, TableDependency.SqlClient.Base.EventArgs.RecordChangedEventArgs<ExcelLog_Change> e)
+        {
+            UpadteLogEmail(DateTime.Now + " : " + e.ChangeType.ToString());
+            if (e.ChangeType.ToString() == "Insert")
+            {
+                CallTask(e.Entity.ExceL_Query, e.Entity.uid.ToString(), e.Entity.FileName.ToString());
+                UpadteLogEmail(DateTime.Now + " :  new row inserted by " + e.Entity.USERID);
+            }
+        }
+        public async void CallTask(string query1, string id1, string filename1)
+        {
+            await SENDEMAIL(query1, id1,filename1);
+        }
+        private Task SENDEMAIL(string query, string id,string filename)
+        {
+            return Task.Run(() =>
+            {
+                string status1 = "";
+                try
+                {
+                    DataTable dt = FunctionClassObj.GetData(query);
+                    if (dt.Rows.Count > 0)
+                    {
+                        UpadteLogEmail(DateTime.Now + " : Total" + dt.Rows.Count + " record/s found");
+                        var headers = dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToArray();
+                        string fileName = ConfigurationManager.AppSettings["ExcelFilePath"] + "\\" + filename + ".csv";
+                        if (!IsInsideFolder(ConfigurationManager.AppSettings["ExcelFilePath"], fileName))
+                            throw new InvalidOperationException("Export file name is outside the export folder: " + filename);
+                        if (File.Exists(fileName)) { File.Delete(fileName); }
+                        using (StreamWriter sw = new StreamWriter(fileName))
+                        {
+                            sw.WriteLine(string.Join(",", dt.Columns.Cast<DataColumn>().Select(dc => dc.ColumnName)));
+                            foreach (DataRow dr in dt.Rows)
+                            {
+                                sw.WriteLine(string.Join(",", dr.ItemArray).Replace("\n\r", "").Replace("\n", "").Replace("\r", "").Replace("\"", "")); }
+                            sw.Flush();
+                               sw.Dispose();
+                        }
+
+                        status1 = "Total " + dt.Rows.Count + " record/s found";
+                    }
+                    else
+                    {
+                        status1 = "No record found";
+                        UpadteLogEmail(DateTime.Now + " : " + status1);
+                    }
+
+                    FunctionClassObj.ExecuteCommand("Update EXCEL_FILE_LOG SET File_Status=1 ,Message='" + status1 + "' WHERE UID=" + id);
+                    var path = ConfigurationManager.AppSettings["ExcelFilePath"];
+                    Directory.GetFiles(path)
+                    .Select(f => new FileInfo(f))
+                    .Where(f => (DateTime.UtcNow - f.CreationTimeUtc) > TimeSpan.FromDays(1))
+                    .ToList().ForEach(f => f.Delete());
+
+                    Directory.GetFiles(sTracingFolder)
+                    .Select(f => new FileInfo(f))
+                    .Where(f => (DateTime.UtcNow - f.CreationTimeUtc) > TimeSpan.FromDays(5))
+                    .ToList().ForEach(f => f.Delete());
+
+                }
+                catch (Exception ex)
+                {
+                    UpadteLogEmail(DateTime.Now + " : Error : " + ex.Message + Environment.NewLine);
+                }
+            });
+        }
+
+        private static bool IsInsideFolder(string folder, string filePath)
+        {
+            string basePath = Path.GetFullPath(folder + "\\");
+            string fullPath = Path.GetFullPath(filePath);
+            return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public void SENDAppCloseEMAIL()
+        {
+            string sMessageStatus = "";
+            DataTable dtEmailDetails = FunctionClassObj.GetData("SELECT Email_Id,Email_Accounts.USER_NAME,Password,SMTP_Server,SMTP_Port,ISNULL(SMTP_isSSL,0) SMTP_isSSL FROM Email_accounts WHERE Process_Id=" + FunctionClassObj.StringToInt(ConfigurationManager.AppSettings["ClosePId"].ToString()));
+            sMessageStatus = "";
+            if (dtEmailDetails.Rows.Count > 0 && ConfigurationManager.AppSettings["CloseEmail"].ToString() != "")
+                sMessageStatus = FunctionClassObj.SendMail(ConfigurationManager.AppSettings["CloseEmail"].ToString(), dtEmailDetails.Rows[0]["Email_Id"].ToString(), "Alert !! Excel file service(" + ConfigurationManager.AppSettings["ServiceName"] + ") Closed at " + DateTime.Now.ToString("dd/MM/yyyy hh:mm"), "Alert !! Auto Excel file service(" + ConfigurationManager.AppSettings["ServiceName"] + ") close please check it. <br><br> Thanks", dtEmailDetails.Rows[0]["SMTP_server"].ToString(), dtEmailDetails.Rows[0]["User_Name"].ToString(), dtEmailDetails.Rows[0]["Password"].ToString(), dtEmailDetails.Rows[0]["SMTP_Port"].ToString(), Convert.ToBoolean(dtEmailDetails.Rows[0]["SMTP_isSSL"].ToString()));
+            else
+                sMessageStatus = "Either ClosePId OR CloseEmail not mention in app config !!";
+            UpadteLogEmail(DateTime.Now + " : FROM : " + (dtEmailDetails.Rows.Count > 0 ? dtEmailDetails.Rows[0]["Email_Id"].ToString() : "") + " TO : " + ConfigurationManager.AppSettings["CloseEmail"].ToString() + " STATUS : " + sMessageStatus + Environment.NewLine);
+        }
+        private void AppStartStop(string sCommand)
+        {
+            if (sCommand == "START")
+            {
+                UpadteLogEmail(DateTime.Now + " : Application Start!!" + Environment.NewLine);
+            }
+            else
+            {
+                UpadteLogEmail(DateTime.Now + " : Application Stop!!" + Environment.NewLine);
+                _dependency.Stop();
+            }
+        }
+        private void UpadteLogEmail(string strMessage)
+        {
+            try
+            {
+                File.AppendAllText(sTracingFolder + "\\Log" + DateTime.Now.ToString("ddMMyyyy") + ".txt", strMessage + Environment.NewLine);
+            }
+            catch { }
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            AppStartStop("START");
+        }
+
+        protected override void OnStop()
+        {
+            AppStartStop("CLOSE");
+            SENDAppCloseEMAIL();
+        }
+    }
+}
