@@ -12,7 +12,7 @@ using TableDependency.SqlClient.Base.EventArgs;
 
 namespace TableDependency.SqlClient.Base.Enums
 {
-    public enum ChangeType { None, Delete, Insert, Update }
+    public enum ChangeType { Insert, Update, Delete }
 }
 
 namespace TableDependency.SqlClient.Base.EventArgs
