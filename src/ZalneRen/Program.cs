@@ -8,6 +8,7 @@ namespace ZalneRen
 {
     static class Program
     {
+        static Service1 service;
 
         static void Main()
         {
@@ -16,7 +17,7 @@ namespace ZalneRen
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {
-                new Service1()
+                service = new Service1()
             };
             ServiceBase.Run(ServicesToRun);
         }
@@ -24,8 +25,7 @@ namespace ZalneRen
         {
             File.AppendAllText(ConfigurationManager.AppSettings["TracingFolder"] + "\\" + DateTime.Now.ToString("ddMMyyyy") + "UnhandledException.txt", e.ExceptionObject.ToString() + DateTime.Now + Environment.NewLine);
 
-            Service1 obj = new Service1();
-            obj.SENDAppCloseEMAIL();
+            service.SENDAppCloseEMAIL();
         }
     }
 }

@@ -17,6 +17,7 @@ namespace ZalneRen
         private Thread _thread;
         SqlTableDependency<ExcelLog_Change> _dependency;
         string sTracingFolder = "";
+        static readonly object LogLock = new object();
         public class ExcelLog_Change
         {
             public int uid { get; set; }
@@ -30,6 +31,7 @@ namespace ZalneRen
         FunctionClass FunctionClassObj = new FunctionClass();
         public Service1()
         {
+            InitializeComponent();
             ServiceName = ConfigurationManager.AppSettings["ServiceName"];
             EventLog.Log = ConfigurationManager.AppSettings["ServiceName"];
             if (!String.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
@@ -42,8 +44,6 @@ namespace ZalneRen
             _dependency.OnChanged += _dependency_OnChanged;
             _dependency.OnError += _dependency_OnError;
             _dependency.Start(120, 180);
-
-            InitializeComponent();
         }
         private void _dependency_OnError(object sender, TableDependency.SqlClient.Base.EventArgs.ErrorEventArgs e)
         {
@@ -80,10 +80,10 @@ namespace ZalneRen
                         if (File.Exists(fileName)) { File.Delete(fileName); }
                         using (StreamWriter sw = new StreamWriter(fileName))
                         {
-                            sw.WriteLine(string.Join(",", dt.Columns.Cast<DataColumn>().Select(dc => dc.ColumnName)));
+                            sw.WriteLine(string.Join(",", dt.Columns.Cast<DataColumn>().Select(dc => CsvField(dc.ColumnName))));
                             foreach (DataRow dr in dt.Rows)
                             {
-                                sw.WriteLine(string.Join(",", dr.ItemArray).Replace("\n\r", "").Replace("\n", "").Replace("\r", "").Replace("\"", "")); }
+                                sw.WriteLine(string.Join(",", dr.ItemArray.Select(CsvField))); }
                             sw.Flush();
                                sw.Dispose();
                         }
@@ -114,6 +114,13 @@ namespace ZalneRen
                     UpadteLogEmail(DateTime.Now + " : Error : " + ex.Message + Environment.NewLine);
                 }
             });
+        }
+
+        // A value with a comma or a quote is quoted, its quotes doubled; line breaks are dropped, one line a row.
+        private static string CsvField(object value)
+        {
+            string field = Convert.ToString(value).Replace("\n\r", "").Replace("\n", "").Replace("\r", "");
+            return field.IndexOfAny(new[] { ',', '"' }) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
         }
 
         private static bool IsInsideFolder(string folder, string filePath)
@@ -150,7 +157,8 @@ namespace ZalneRen
         {
             try
             {
-                File.AppendAllText(sTracingFolder + "\\Log" + DateTime.Now.ToString("ddMMyyyy") + ".txt", strMessage + Environment.NewLine);
+                lock (LogLock)
+                    File.AppendAllText(sTracingFolder + "\\Log" + DateTime.Now.ToString("ddMMyyyy") + ".txt", strMessage + Environment.NewLine);
             }
             catch { }
         }

@@ -73,10 +73,10 @@ namespace ZalneRen.Tests
             try
             {
                 string name = "export_" + Guid.NewGuid().ToString("N");
-                int uid = Insert("SELECT 'a' AS letter, 1 AS n UNION ALL SELECT 'b', 2 ORDER BY n", name);
+                int uid = Insert("SELECT 'a' AS letter, 1 AS n UNION ALL SELECT 'b, \"c\"', 2 ORDER BY n", name);
                 WaitFor(() => (int)Row(uid, "File_Status") == 1);
                 Assert.Equal("Total 2 record/s found", Row(uid, "Message"));
-                Assert.Equal(new[] { "letter,n", "a,1", "b,2" }, File.ReadAllLines(Path.Combine(ExportFolder, name + ".csv")));
+                Assert.Equal(new[] { "letter,n", "a,1", "\"b, \"\"c\"\"\",2" }, File.ReadAllLines(Path.Combine(ExportFolder, name + ".csv")));
                 Assert.Contains("Insert", NewLog());
             }
             finally { service.Stop(); }
