@@ -80,7 +80,7 @@ namespace ZalneRen
                         if (File.Exists(fileName)) { File.Delete(fileName); }
                         using (StreamWriter sw = new StreamWriter(fileName))
                         {
-                            sw.WriteLine(string.Join(",", dt.Columns.Cast<DataColumn>().Select(dc => CsvField(dc.ColumnName))));
+                            sw.WriteLine(string.Join(",", headers.Select(CsvField)));
                             foreach (DataRow dr in dt.Rows)
                             {
                                 sw.WriteLine(string.Join(",", dr.ItemArray.Select(CsvField))); }
