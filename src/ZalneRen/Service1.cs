@@ -47,22 +47,22 @@ namespace ZalneRen
         }
         private void _dependency_OnError(object sender, TableDependency.SqlClient.Base.EventArgs.ErrorEventArgs e)
         {
-            UpadteLogEmail("Error in depenency:" + e.Error.Message);
+            UpdateLog("Error in depenency:" + e.Error.Message);
         }
         private void _dependency_OnChanged(object sender, TableDependency.SqlClient.Base.EventArgs.RecordChangedEventArgs<ExcelLog_Change> e)
         {
-            UpadteLogEmail(DateTime.Now + " : " + e.ChangeType.ToString());
+            UpdateLog(DateTime.Now + " : " + e.ChangeType.ToString());
             if (e.ChangeType.ToString() == "Insert")
             {
                 CallTask(e.Entity.ExceL_Query, e.Entity.uid.ToString(), e.Entity.FileName.ToString());
-                UpadteLogEmail(DateTime.Now + " :  new row inserted by " + e.Entity.USERID);
+                UpdateLog(DateTime.Now + " :  new row inserted by " + e.Entity.USERID);
             }
         }
         public async void CallTask(string query1, string id1, string filename1)
         {
-            await SENDEMAIL(query1, id1,filename1);
+            await ExportCsv(query1, id1,filename1);
         }
-        private Task SENDEMAIL(string query, string id,string filename)
+        private Task ExportCsv(string query, string id,string filename)
         {
             return Task.Run(() =>
             {
@@ -72,7 +72,7 @@ namespace ZalneRen
                     DataTable dt = FunctionClassObj.GetData(query);
                     if (dt.Rows.Count > 0)
                     {
-                        UpadteLogEmail(DateTime.Now + " : Total" + dt.Rows.Count + " record/s found");
+                        UpdateLog(DateTime.Now + " : Total" + dt.Rows.Count + " record/s found");
                         var headers = dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToArray();
                         string fileName = ConfigurationManager.AppSettings["ExcelFilePath"] + "\\" + filename + ".csv";
                         if (!IsInsideFolder(ConfigurationManager.AppSettings["ExcelFilePath"], fileName))
@@ -93,7 +93,7 @@ namespace ZalneRen
                     else
                     {
                         status1 = "No record found";
-                        UpadteLogEmail(DateTime.Now + " : " + status1);
+                        UpdateLog(DateTime.Now + " : " + status1);
                     }
 
                     FunctionClassObj.ExecuteCommand("Update EXCEL_FILE_LOG SET File_Status=1 ,Message='" + status1 + "' WHERE UID=" + id);
@@ -111,7 +111,7 @@ namespace ZalneRen
                 }
                 catch (Exception ex)
                 {
-                    UpadteLogEmail(DateTime.Now + " : Error : " + ex.Message + Environment.NewLine);
+                    UpdateLog(DateTime.Now + " : Error : " + ex.Message + Environment.NewLine);
                 }
             });
         }
@@ -139,21 +139,21 @@ namespace ZalneRen
                 sMessageStatus = FunctionClassObj.SendMail(ConfigurationManager.AppSettings["CloseEmail"].ToString(), dtEmailDetails.Rows[0]["Email_Id"].ToString(), "Alert !! Excel file service(" + ConfigurationManager.AppSettings["ServiceName"] + ") Closed at " + DateTime.Now.ToString("dd/MM/yyyy hh:mm"), "Alert !! Auto Excel file service(" + ConfigurationManager.AppSettings["ServiceName"] + ") close please check it. <br><br> Thanks", dtEmailDetails.Rows[0]["SMTP_server"].ToString(), dtEmailDetails.Rows[0]["User_Name"].ToString(), dtEmailDetails.Rows[0]["Password"].ToString(), dtEmailDetails.Rows[0]["SMTP_Port"].ToString(), Convert.ToBoolean(dtEmailDetails.Rows[0]["SMTP_isSSL"].ToString()));
             else
                 sMessageStatus = "Either ClosePId OR CloseEmail not mention in app config !!";
-            UpadteLogEmail(DateTime.Now + " : FROM : " + (dtEmailDetails.Rows.Count > 0 ? dtEmailDetails.Rows[0]["Email_Id"].ToString() : "") + " TO : " + ConfigurationManager.AppSettings["CloseEmail"].ToString() + " STATUS : " + sMessageStatus + Environment.NewLine);
+            UpdateLog(DateTime.Now + " : FROM : " + (dtEmailDetails.Rows.Count > 0 ? dtEmailDetails.Rows[0]["Email_Id"].ToString() : "") + " TO : " + ConfigurationManager.AppSettings["CloseEmail"].ToString() + " STATUS : " + sMessageStatus + Environment.NewLine);
         }
         private void AppStartStop(string sCommand)
         {
             if (sCommand == "START")
             {
-                UpadteLogEmail(DateTime.Now + " : Application Start!!" + Environment.NewLine);
+                UpdateLog(DateTime.Now + " : Application Start!!" + Environment.NewLine);
             }
             else
             {
-                UpadteLogEmail(DateTime.Now + " : Application Stop!!" + Environment.NewLine);
+                UpdateLog(DateTime.Now + " : Application Stop!!" + Environment.NewLine);
                 _dependency.Stop();
             }
         }
-        private void UpadteLogEmail(string strMessage)
+        private void UpdateLog(string strMessage)
         {
             try
             {
