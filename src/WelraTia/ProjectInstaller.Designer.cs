@@ -52,10 +52,10 @@ namespace WelraTia
             this.serviceInstaller1, this.serviceProcessInstaller1});
 
         }
-        public string GetServiceNameAppConfig(string serviceName)
+        public string GetServiceNameAppConfig(string settingName)
         {
             var configFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetAssembly(typeof(ProjectInstaller)).Location);
-            return configFile.AppSettings.Settings[serviceName].Value;
+            return configFile.AppSettings.Settings[settingName].Value;
         }
         #endregion
 

@@ -58,15 +58,15 @@ namespace ZalneRen
                 UpdateLog(DateTime.Now + " :  new row inserted by " + e.Entity.USERID);
             }
         }
-        public async void CallTask(string query1, string id1, string filename1)
+        public async void CallTask(string query, string id, string filename)
         {
-            await ExportCsv(query1, id1,filename1);
+            await ExportCsv(query, id,filename);
         }
         private Task ExportCsv(string query, string id,string filename)
         {
             return Task.Run(() =>
             {
-                string status1 = "";
+                string status = "";
                 try
                 {
                     DataTable dt = FunctionClassObj.GetData(query);
@@ -88,15 +88,15 @@ namespace ZalneRen
                                sw.Dispose();
                         }
 
-                        status1 = "Total " + dt.Rows.Count + " record/s found";
+                        status = "Total " + dt.Rows.Count + " record/s found";
                     }
                     else
                     {
-                        status1 = "No record found";
-                        UpdateLog(DateTime.Now + " : " + status1);
+                        status = "No record found";
+                        UpdateLog(DateTime.Now + " : " + status);
                     }
 
-                    FunctionClassObj.ExecuteCommand("Update EXCEL_FILE_LOG SET File_Status=1 ,Message='" + status1 + "' WHERE UID=" + id);
+                    FunctionClassObj.ExecuteCommand("Update EXCEL_FILE_LOG SET File_Status=1 ,Message='" + status + "' WHERE UID=" + id);
                     var path = ConfigurationManager.AppSettings["ExcelFilePath"];
                     Directory.GetFiles(path)
                     .Select(f => new FileInfo(f))
