@@ -40,7 +40,7 @@ namespace WelraTia
             // serviceInstaller1
             // 
             serviceInstaller1.DisplayName = this.GetServiceNameAppConfig("ServiceDisplayName") ;
-            serviceInstaller1.Description = this.GetServiceNameAppConfig("ServiceDesc"); ;
+            serviceInstaller1.Description = this.GetServiceNameAppConfig("ServiceDesc");
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             serviceInstaller1.ServiceName = this.GetServiceNameAppConfig("ServiceName");
 

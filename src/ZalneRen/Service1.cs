@@ -34,8 +34,8 @@ namespace ZalneRen
             InitializeComponent();
             ServiceName = ConfigurationManager.AppSettings["ServiceName"];
             EventLog.Log = ConfigurationManager.AppSettings["ServiceName"];
-            if (!String.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["TracingFolder"])))
-                sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"].ToString();
+            if (!String.IsNullOrEmpty(ConfigurationManager.AppSettings["TracingFolder"]))
+                sTracingFolder = ConfigurationManager.AppSettings["TracingFolder"];
 
             if (!Directory.Exists(sTracingFolder))
                 Directory.CreateDirectory(sTracingFolder);
@@ -51,7 +51,7 @@ namespace ZalneRen
         }
         private void _dependency_OnChanged(object sender, TableDependency.SqlClient.Base.EventArgs.RecordChangedEventArgs<ExcelLog_Change> e)
         {
-            UpdateLog(DateTime.Now + " : " + e.ChangeType.ToString());
+            UpdateLog(DateTime.Now + " : " + e.ChangeType);
             if (e.ChangeType.ToString() == "Insert")
             {
                 CallTask(e.Entity.ExceL_Query, e.Entity.uid.ToString(), e.Entity.FileName.ToString());
